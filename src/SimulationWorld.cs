@@ -134,7 +134,7 @@ public class SimulationWorld
     {
         // A null trial leaves both the harvest and the fruit state untouched.
         if (trial == null) return;
-        if (harvest != null) harvest.Apply(days, trial.photophilDays);
+        if (harvest != null) harvest.Apply(days, trial.rentevioDays);
         if (ConventionalPlant != null)
         {
             // The conventional plant's fruit fades in as its visual growth goes from 0.50 to 0.62,
