@@ -73,6 +73,40 @@ public class GrowLamp : MonoBehaviour
             head,
             posts,
             graphite, silver, beam, lensNits, castShadow: true);
+        if (patented) coverage = CoverageCone(spots[0].transform.parent, pot, beam);
+    }
+
+    /// <summary>The illustrative coverage cue: a cone along the beam from the lens down to the pot,
+    /// at the spot's inner angle, hidden until SetCoverageVisible.</summary>
+    private GameObject CoverageCone(Transform fixture, Vector3 pot, Color beam)
+    {
+        var lens = fixture.TransformPoint(new Vector3(0f, 0f, 0.075f));
+        float length = Vector3.Dot(pot - lens, fixture.forward);
+        float radius = length * Mathf.Tan(spots[0].innerSpotAngle * 0.5f * Mathf.Deg2Rad);
+        const int sides = 24;
+        var vertices = new Vector3[sides + 1];
+        var triangles = new int[sides * 3];
+        for (var i = 0; i < sides; i++)
+        {
+            var angle = i * Mathf.PI * 2f / sides;
+            vertices[i + 1] = new Vector3(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius, length);
+            triangles[i * 3 + 1] = i + 1;
+            triangles[i * 3 + 2] = (i + 1) % sides + 1;
+        }
+        var mesh = new Mesh { name = "CoverageCone" };
+        mesh.SetVertices(vertices);
+        mesh.SetTriangles(triangles, 0);
+        mesh.RecalculateBounds();
+
+        var cone = new GameObject("Coverage");
+        cone.transform.SetParent(transform, false);
+        cone.transform.SetPositionAndRotation(lens, fixture.rotation);
+        cone.AddComponent<MeshFilter>().sharedMesh = mesh;
+        var r = cone.AddComponent<MeshRenderer>();
+        r.sharedMaterial = HdrpMaterialFactory.Emissive(beam, 40f);
+        r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        cone.SetActive(false);
+        return cone;
     }
 
     private Light MakeFixture(int index, string objectName, Vector3 hang, Vector3 aim, Color body, Color silver, Color beam, float lensNits, bool castShadow)

@@ -184,6 +184,12 @@ public class SimulationWorld
         CreateBox(parent, "TapeL", new Vector3(-0.5f, 0.003f, 0.55f), new Vector3(0.42f, 0.004f, 0.03f), tape);
         CreateBox(parent, "TapeR", new Vector3( 0.5f, 0.003f, 0.55f), new Vector3(0.42f, 0.004f, 0.03f), tapeAccent);
 
+        var font = HebrewText.Load(null);
+        CreateClimatePlaque(parent, trial);
+        CreateWallPlaque(parent, trial.companyName, trial.tagline, font);
+        CreateZoneLabel(parent, new Vector3(-0.5f, 0.006f, 0.62f), trial.conventionalLampName, tape.GetColor("_BaseColor"), font);
+        CreateZoneLabel(parent, new Vector3( 0.5f, 0.006f, 0.62f), trial.rentevioLampName, tapeAccent.GetColor("_BaseColor"), font);
+
         for (int i = 0; i < 4; i++)
         {
             float lx = i < 2 ? -1.15f : 1.15f;
