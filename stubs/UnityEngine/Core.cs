@@ -485,7 +485,7 @@ namespace UnityEngine
 
         private static bool Serialized(FieldInfo field, Type owner)
         {
-            if (field.IsNotSerialized || field.IsInitOnly || field.IsLiteral) return false;
+            if (field.IsDefined(typeof(NonSerializedAttribute)) || field.IsInitOnly || field.IsLiteral) return false;
             // The engine's own components keep all their data; scripts keep what Unity serializes.
             return owner.Assembly == typeof(Object).Assembly || field.IsPublic || field.IsDefined(typeof(SerializeField));
         }
@@ -510,7 +510,7 @@ namespace UnityEngine
             if (type.IsValueType || !type.IsDefined(typeof(SerializableAttribute), false)) return value;
             var clone = Activator.CreateInstance(type, true);
             foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                if (!field.IsNotSerialized) field.SetValue(clone, Remap(field.GetValue(value), map));
+                if (!field.IsDefined(typeof(NonSerializedAttribute))) field.SetValue(clone, Remap(field.GetValue(value), map));
             return clone;
         }
     }
