@@ -33,8 +33,8 @@ public class GrowLamp : MonoBehaviour
         // its starting intensity.
         lamp.spotCandela = patentedLamp ? PatentedCandela : StandardCandela;
         lamp.Build(potPosition, patentedLamp);
-        // Starts dark. Since intensity01 becomes 0 here, Update has nothing to fade and the lamp
-        // does not flash on at spawn.
+        // Starts dark. intensity01 is still 0, so this puts out the light that MakeFixture lit and
+        // Update has nothing to fade: the lamp does not flash on at spawn.
         lamp.SetOn(false);
         return lamp;
     }
@@ -184,7 +184,7 @@ public class GrowLamp : MonoBehaviour
     public void SetOn(bool on)
     {
         isOn = on;
-        intensity01 = on ? 1f : 0f;
+        // Update fades intensity01 towards the new state.
         ApplyIntensity();
     }
 
