@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Text;
 using TMPro;
 using UnityEngine;
@@ -63,36 +62,30 @@ public static class HebrewText
 
     /// <summary>
     /// The line's runs in reverse order, each Hebrew run reversed letter by letter, numbers and
-    /// Latin runs kept as they read. Spaces and marks between two Latin runs belong to them.
+    /// Latin runs kept as they read. Spaces and marks between two Latin characters read with them.
     /// </summary>
     private static string DisplayOrder(string line)
     {
-        var runs = new List<(string text, bool leftToRight)>();
-        int start = 0;
-        while (start < line.Length)
+        var rightToLeft = new bool[line.Length];
+        for (int i = 0; i < line.Length; i++) rightToLeft[i] = !IsLeftToRight(line[i]);
+        for (int i = 0; i < line.Length; i++)
         {
-            bool leftToRight = IsLeftToRight(line[start]);
-            int end = start + 1;
-            while (end < line.Length && !IsHebrew(line[end]) && (leftToRight || !IsLeftToRight(line[end])))
-            {
-                // A neutral stretch stays in a Latin run only when Latin text follows it.
-                if (leftToRight && !IsLeftToRight(line[end]))
-                {
-                    int next = end;
-                    while (next < line.Length && !IsHebrew(line[next]) && !IsLeftToRight(line[next])) next++;
-                    if (next >= line.Length || IsHebrew(line[next])) break;
-                }
-                end++;
-            }
-            runs.Add((line.Substring(start, end - start), leftToRight));
-            start = end;
+            if (IsHebrew(line[i]) || IsLeftToRight(line[i])) continue;
+            int end = i;
+            while (end < line.Length && !IsHebrew(line[end]) && !IsLeftToRight(line[end])) end++;
+            bool withinLatin = i > 0 && IsLeftToRight(line[i - 1]) && end < line.Length && IsLeftToRight(line[end]);
+            for (int k = i; k < end; k++) rightToLeft[k] = !withinLatin;
+            i = end - 1;
         }
 
         var result = new StringBuilder(line.Length);
-        for (int r = runs.Count - 1; r >= 0; r--)
+        for (int runEnd = line.Length; runEnd > 0;)
         {
-            if (runs[r].leftToRight) result.Append(runs[r].text);
-            else for (int i = runs[r].text.Length - 1; i >= 0; i--) result.Append(runs[r].text[i]);
+            int runStart = runEnd - 1;
+            while (runStart > 0 && rightToLeft[runStart - 1] == rightToLeft[runEnd - 1]) runStart--;
+            if (rightToLeft[runStart]) for (int i = runEnd - 1; i >= runStart; i--) result.Append(line[i]);
+            else result.Append(line, runStart, runEnd - runStart);
+            runEnd = runStart;
         }
         return result.ToString();
     }
