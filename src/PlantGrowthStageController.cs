@@ -219,11 +219,12 @@ public class PlantGrowthStageController : MonoBehaviour
         playTime = 0f;
         NormalizedGrowth = 0f;
         paused = false;
-        IsPlaying = playAutomatically || IsPlaying;
+        // Read before SetNormalizedGrowth, which stops playback.
+        bool playing = playAutomatically || IsPlaying;
         drivenExternally = false;
         SetNormalizedGrowth(0f);
         drivenExternally = false;
-        IsPlaying = playAutomatically || IsPlaying;
+        IsPlaying = playing;
     }
 
     public void ShowNextStage()
