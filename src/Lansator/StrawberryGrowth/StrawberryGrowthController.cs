@@ -132,10 +132,10 @@ namespace Lansator.StrawberryGrowth
             // Growth 0..1 maps to 0..5 across five stages. At growth 0.5, scaled is 2.5, so low is
             // 2 and the raw t is 0.5.
             var scaled = Mathf.Clamp01(normalizedGrowth) * 5f;
-            // Capping low at 4 keeps growth 1.0 (scaled 5) on the last stage: low is 4 and t is 1,
-            // so stage index 4 gets full weight instead of indexing stage 5.
+            // Capping low at 4 keeps growth 0.8 to 1.0 (scaled 4 to 5) on the last stage: low is 4
+            // and t is held at 0, so stage index 4 gets full weight instead of indexing stage 5.
             var low = Mathf.Min(4, Mathf.FloorToInt(scaled));
-            var t = scaled - low;
+            var t = low < 4 ? scaled - low : 0f;
             t = t * t * (3f - 2f * t); // smoothstep
             for (var r = 0; r < plantRenderers.Length; r++)
             {
