@@ -18,6 +18,9 @@ public abstract class SceneTest
         for (int i = 0; i < count; i++) Host.RunFrame(deltaTime);
     }
 
+    protected static void Near(Color expected, Color actual)
+        => Assert.True(Mathf.Abs(expected.r - actual.r) + Mathf.Abs(expected.g - actual.g) + Mathf.Abs(expected.b - actual.b) + Mathf.Abs(expected.a - actual.a) < 1e-4f, $"{actual} is not {expected}");
+
     protected static T Named<T>(Component root, string name) where T : Component
         => root.GetComponentsInChildren<T>(true).Single(c => c.name == name);
 
