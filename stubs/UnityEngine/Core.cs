@@ -72,7 +72,6 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public bool activeSelf => active;
 
         public bool activeInHierarchy
@@ -248,7 +247,7 @@ namespace UnityEngine
         internal int ExecutionOrder => GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
@@ -271,8 +270,7 @@ namespace UnityEngine
 
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentTransform != null ? parentTransform.children.IndexOf(this) : Host.objects.IndexOf(gameObject);
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
+        public int GetSiblingIndex() => parentTransform != null ? parentTransform.children.IndexOf(this) : Host.objects.Where(o => o.transform.parentTransform == null).ToList().IndexOf(gameObject);
 
         public Vector3 position
         {
@@ -457,7 +455,7 @@ namespace UnityEngine
 
         private static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name) { tag = source.tag, layer = source.layer };
+            var copy = new GameObject(source.name) { tag = source.tag };
             if (!source.activeSelf) copy.SetActive(false);
             if (source.transform is RectTransform rect)
                 copy.ReplaceTransform(new RectTransform { anchorMin = rect.anchorMin, anchorMax = rect.anchorMax, offsetMin = rect.offsetMin, offsetMax = rect.offsetMax, sizeDelta = rect.sizeDelta });

@@ -31,7 +31,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])positions.Clone(); set => positions = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])normalArray.Clone(); set => normalArray = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])uvArray.Clone(); set => uvArray = (Vector2[])value.Clone(); }
-        public int[] triangles { get => submeshes.SelectMany(t => t).ToArray(); set { subMeshCount = 1; SetTriangles(value, 0); } }
 
         public int subMeshCount
         {
@@ -158,7 +157,6 @@ namespace UnityEngine
         public void SetTexture(int id, Texture value) => values[id] = value;
         public Color GetColor(int id) => values.TryGetValue(id, out var v) && v is Color c ? c : default;
         public float GetFloat(int id) => values.TryGetValue(id, out var v) && v is float f ? f : 0f;
-        public Vector4 GetVector(int id) => values.TryGetValue(id, out var v) && v is Vector4 f ? f : default;
         public Texture GetTexture(int id) => values.TryGetValue(id, out var v) ? v as Texture : null;
 
         internal MaterialPropertyBlock Copy()
@@ -259,7 +257,6 @@ namespace UnityEngine
         public void SetTexture(string property, Texture value) => values[property] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
     }
 
