@@ -21,12 +21,8 @@ public static class HebrewText
     public static Sprite WhiteSprite()
     {
         if (white != null) return white;
-        var texture = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "White" };
-        var pixels = new Color32[16];
-        for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color32(255, 255, 255, 255);
-        texture.SetPixels32(pixels);
-        texture.Apply(false, false);
-        white = Sprite.Create(texture, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
+        var texture = Texture2D.whiteTexture;
+        white = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f));
         return white;
     }
 
