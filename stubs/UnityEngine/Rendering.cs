@@ -393,14 +393,16 @@ namespace UnityEngine
     {
         private static Material defaultMaterial;
 
+        /// <summary>The material a new primitive or an imported model starts with.</summary>
+        internal static Material DefaultMaterial => defaultMaterial ??= new Material(Shader.Find("HDRP/Lit")) { name = "Default-Material" };
+
         /// <summary>A box mesh over the primitive's bounds at Unity's unit sizes, its renderer and collider.</summary>
         internal static GameObject Create(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
             var size = type == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : type == PrimitiveType.Quad ? new Vector3(1f, 1f, 0f) : Vector3.one;
             go.AddComponent<MeshFilter>().sharedMesh = Box(size, type.ToString());
-            defaultMaterial ??= new Material(Shader.Find("HDRP/Lit")) { name = "Default-Material" };
-            go.AddComponent<MeshRenderer>().sharedMaterial = defaultMaterial;
+            go.AddComponent<MeshRenderer>().sharedMaterial = DefaultMaterial;
             go.AddComponent(type == PrimitiveType.Cube ? typeof(BoxCollider) : type == PrimitiveType.Sphere ? typeof(SphereCollider)
                 : type == PrimitiveType.Quad ? typeof(MeshCollider) : typeof(CapsuleCollider));
             return go;
@@ -433,7 +435,7 @@ namespace UnityEngine
                 {
                     model = new GameObject(Path.GetFileName(path));
                     model.AddComponent<MeshFilter>().sharedMesh = ReadObj(file);
-                    model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Default-Material" };
+                    model.AddComponent<MeshRenderer>().sharedMaterial = Primitives.DefaultMaterial;
                 }
                 finally
                 {
