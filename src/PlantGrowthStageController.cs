@@ -259,6 +259,7 @@ public class PlantGrowthStageController : MonoBehaviour
             ApplySettled(stageIndex, true);
             // Keeps the progress value in step, so Play or Resume continue from this stage.
             NormalizedGrowth = StageToNormalized(stageIndex);
+            playTime = NormalizedGrowth * TotalDuration;
             return;
         }
 
@@ -267,6 +268,7 @@ public class PlantGrowthStageController : MonoBehaviour
         // transition here.
         float target = StageToNormalized(stageIndex);
         NormalizedGrowth = target;
+        playTime = target * TotalDuration;
 
         Decode(target, out int from, out int to, out float blend, out bool transitioning);
 

@@ -288,9 +288,11 @@ public class PlantGrowthView : MonoBehaviour
         if (morph == null) morph = instance.GetComponentInChildren<Lansator.StrawberryGrowth.StrawberryGrowthController>();
         if (morph != null)
         {
-            // The morph is driven from the simulation, not on its own timer.
+            // The morph is driven from the simulation, not on its own timer, which OnEnable has
+            // already started from playAutomatically.
             morph.playAutomatically = false;
             morph.loop = false;
+            morph.Pause();
             morph.SetNormalizedGrowth(0f);
         }
         SoftenPlantSurfaces(instance);

@@ -149,6 +149,7 @@ public class PlantGrowthViewTests : SceneTest
         skin.sharedMesh = mesh;
         var source = prefab.AddComponent<StrawberryGrowthController>();
         source.playAutomatically = true;
+        source.cycleDuration = 2f;
         source.Configure(new[] { skin }, new Renderer[0], new int[0]);
 
         var view = PlantGrowthView.Create(new GameObject("Root").transform, Pot, null, prefab);

@@ -115,12 +115,21 @@ public class StageControllerTests : SceneTest
         controller.SetStage(0, false);
         Assert.Equal(new[] { true, false, false }, Active(stages));
         Assert.Equal(0.001f / 3f, controller.NormalizedGrowth, 5);
+        // Play goes on from the stage that was set, not from where the timeline was scrubbed to.
+        controller.Play();
+        Frames(1, 0.05f);
+        Assert.Equal(0.051f / 3f, controller.NormalizedGrowth, 4);
         controller.ShowNextStage();
         controller.ShowNextStage();
         controller.ShowNextStage();
         Assert.Equal(2, controller.ActiveStageIndex);
         controller.ShowPreviousStage();
         Assert.Equal(new[] { false, true, false }, Active(stages));
+        // So does Resume after an animated step.
+        controller.Resume();
+        Frames(1, 0.05f);
+        Assert.Equal(1, controller.ActiveStageIndex);
+        Assert.Equal(1.051f / 3f, controller.NormalizedGrowth, 4);
         controller.SetStage(-4, true);
         Assert.Equal(0, controller.ActiveStageIndex);
     }
