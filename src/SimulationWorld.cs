@@ -325,10 +325,10 @@ public class SimulationWorld
         label.transform.SetParent(parent, false);
         label.transform.position = position;
         label.transform.localScale = Vector3.one * scale;
-        // Without a billboard, the label is turned 180 degrees to face the camera side of the back
-        // wall.
+        // Without a billboard, the label's forward points at the back wall, away from the camera
+        // side, so it reads from there.
         if (billboard) label.AddComponent<Billboard>();
-        else label.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        else label.transform.rotation = Quaternion.identity;
 
         var canvas = label.AddComponent<Canvas>();
         canvas.renderMode = RenderMode.WorldSpace;
@@ -371,9 +371,9 @@ public class SimulationWorld
         var label = new GameObject("ZoneLabel");
         label.transform.SetParent(parent, false);
         label.transform.position = position;
-        // The 90 degree tilt lays the text flat, and the 180 degree yaw makes it read from the
-        // camera side.
-        label.transform.rotation = Quaternion.Euler(90f, 180f, 0f);
+        // The 90 degree tilt lays the text flat, face up with its top away from the camera, so it
+        // reads from the camera side.
+        label.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
         label.transform.localScale = Vector3.one * 0.0016f;
         label.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
         label.GetComponent<RectTransform>().sizeDelta = new Vector2(280f, 40f);
@@ -390,7 +390,7 @@ public class SimulationWorld
         var plaque = new GameObject("CompanyPlaque");
         plaque.transform.SetParent(parent, false);
         plaque.transform.position = new Vector3(0f, 1.68f, 1.41f);
-        plaque.transform.rotation = Quaternion.Euler(0f, 180f, 0f);                      // faces out, toward the camera
+        plaque.transform.rotation = Quaternion.identity;                                 // reads from the camera side, its forward into the wall
         plaque.transform.localScale = Vector3.one * 0.0026f;
         plaque.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
         plaque.GetComponent<RectTransform>().sizeDelta = new Vector2(920f, 120f);

@@ -127,6 +127,13 @@ public class WorldTests : SceneTest
         Assert.Equal(Named<MeshRenderer>(root, "TapeR").sharedMaterial.GetColor("_BaseColor"), zones["Patented Grow Light"].color);
         Assert.All(texts, t => Assert.Same(HebrewText.Load(null), t.font));
         Assert.NotNull(UiTheme.Round);
+
+        // World-space text reads from the side its forward points away from, upright to the camera.
+        var camera = Camera.main.transform;
+        var labels = root.GetComponentsInChildren<Canvas>().Select(c => c.transform).Where(t => t.name is "WorldLabel" or "CompanyPlaque" or "ZoneLabel").ToArray();
+        Assert.Equal(4, labels.Length);
+        Assert.All(labels, t => Assert.True(Vector3.Dot(t.forward, t.position - camera.position) > 0f, t.name + " faces the camera"));
+        Assert.All(labels, t => Assert.True(Vector3.Dot(t.rotation * Vector3.up, camera.rotation * Vector3.up) > 0f, t.name + " is upside down"));
     }
 
     [Fact]
