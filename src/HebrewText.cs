@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using TMPro;
 using UnityEngine;
@@ -55,10 +56,15 @@ public static class HebrewText
 
     private static bool IsHebrew(char c) => c >= '\u0590' && c <= '\u05FF';
     private static bool IsLeftToRight(char c) => char.IsLetterOrDigit(c) && !IsHebrew(c);
+    private static bool IsNumberSign(char c) => c == '%' || c == '\u2030' || c == '\u00B0' || char.GetUnicodeCategory(c) == UnicodeCategory.CurrencySymbol;
+    private const string Brackets = "()[]{}<>";
+    private static char Mirror(char c) => Brackets.IndexOf(c) < 0 ? c : Brackets[Brackets.IndexOf(c) ^ 1];
 
     /// <summary>
     /// The line's runs in reverse order, each Hebrew run reversed letter by letter, numbers and
-    /// Latin runs kept as they read. Spaces and marks between two Latin characters read with them.
+    /// Latin runs kept as they read. Spaces and marks between two Latin characters read with them,
+    /// and a percent, per-mille, degree or currency sign reads with the number it touches. Brackets
+    /// in a Hebrew run are mirrored, and a letter's combining marks stay after it.
     /// </summary>
     private static string DisplayOrder(string line)
     {
@@ -71,6 +77,8 @@ public static class HebrewText
             while (end < line.Length && !IsHebrew(line[end]) && !IsLeftToRight(line[end])) end++;
             bool withinLatin = i > 0 && IsLeftToRight(line[i - 1]) && end < line.Length && IsLeftToRight(line[end]);
             for (int k = i; k < end; k++) rightToLeft[k] = !withinLatin;
+            for (int k = i; i > 0 && char.IsDigit(line[i - 1]) && k < end && IsNumberSign(line[k]); k++) rightToLeft[k] = false;
+            for (int k = end - 1; end < line.Length && char.IsDigit(line[end]) && k >= i && IsNumberSign(line[k]); k--) rightToLeft[k] = false;
             i = end - 1;
         }
 
@@ -79,7 +87,16 @@ public static class HebrewText
         {
             int runStart = runEnd - 1;
             while (runStart > 0 && rightToLeft[runStart - 1] == rightToLeft[runEnd - 1]) runStart--;
-            if (rightToLeft[runStart]) for (int i = runEnd - 1; i >= runStart; i--) result.Append(line[i]);
+            if (rightToLeft[runStart])
+            {
+                for (int i = runEnd - 1; i >= runStart; i--)
+                {
+                    int letter = i;
+                    while (letter > runStart && char.GetUnicodeCategory(line[letter]) == UnicodeCategory.NonSpacingMark) letter--;
+                    for (int k = letter; k <= i; k++) result.Append(Mirror(line[k]));
+                    i = letter;
+                }
+            }
             else result.Append(line, runStart, runEnd - runStart);
             runEnd = runStart;
         }
