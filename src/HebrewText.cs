@@ -58,7 +58,11 @@ public static class HebrewText
     private static bool IsLeftToRight(char c) => char.IsLetterOrDigit(c) && !IsHebrew(c);
     private static bool IsNumberSign(char c) => c == '%' || c == '\u2030' || c == '\u00B0' || char.GetUnicodeCategory(c) == UnicodeCategory.CurrencySymbol;
     private const string Brackets = "()[]{}<>";
-    private static char Mirror(char c) => Brackets.IndexOf(c) < 0 ? c : Brackets[Brackets.IndexOf(c) ^ 1];
+    private static char Mirror(char c)
+    {
+        int bracket = Brackets.IndexOf(c);
+        return bracket < 0 ? c : Brackets[bracket ^ 1];
+    }
 
     /// <summary>
     /// The line's runs in reverse order, each Hebrew run reversed letter by letter, numbers and
@@ -77,8 +81,8 @@ public static class HebrewText
             while (end < line.Length && !IsHebrew(line[end]) && !IsLeftToRight(line[end])) end++;
             bool withinLatin = i > 0 && IsLeftToRight(line[i - 1]) && end < line.Length && IsLeftToRight(line[end]);
             for (int k = i; k < end; k++) rightToLeft[k] = !withinLatin;
-            for (int k = i; i > 0 && char.IsDigit(line[i - 1]) && k < end && IsNumberSign(line[k]); k++) rightToLeft[k] = false;
-            for (int k = end - 1; end < line.Length && char.IsDigit(line[end]) && k >= i && IsNumberSign(line[k]); k--) rightToLeft[k] = false;
+            if (i > 0 && char.IsDigit(line[i - 1])) for (int k = i; k < end && IsNumberSign(line[k]); k++) rightToLeft[k] = false;
+            if (end < line.Length && char.IsDigit(line[end])) for (int k = end - 1; k >= i && IsNumberSign(line[k]); k--) rightToLeft[k] = false;
             i = end - 1;
         }
 
