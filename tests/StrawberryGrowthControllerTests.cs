@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Lansator.StrawberryGrowth;
 using UnityEngine;
 using Xunit;
@@ -53,6 +54,14 @@ public class StrawberryGrowthControllerTests : SceneTest
         var calyx = new MaterialPropertyBlock();
         fruit.GetPropertyBlock(calyx, 0);
         Assert.True(calyx.isEmpty);
+
+        // A plant renderer added in the Inspector is driven from the next Update.
+        var added = new GameObject("Added").AddComponent<SkinnedMeshRenderer>();
+        added.sharedMesh = plant.sharedMesh;
+        typeof(StrawberryGrowthController).GetField("plantRenderers", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(controller, new[] { plant, added });
+        typeof(StrawberryGrowthController).GetMethod("OnValidate", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, null);
+        Frames(1);
+        Assert.Equal(100f, added.GetBlendShapeWeight(4));
 
         controller.enabled = false;
         fruit.GetPropertyBlock(calyx, 1);

@@ -51,6 +51,9 @@ namespace Lansator.StrawberryGrowth
         void OnValidate()
         {
             normalizedGrowth = Mathf.Clamp01(normalizedGrowth);
+            // The renderer lists may have changed in the Inspector, so the next Apply looks the
+            // shapes up again.
+            shapeIndices = null;
             lastApplied = -1f;
         }
 
