@@ -387,7 +387,7 @@ public class HarvestSequence : MonoBehaviour
         if (fromResources != null) return fromResources;
 
 #if UNITY_EDITOR
-        var fromAssets = UnityEditor.AssetDatabase.LoadAssetAtPath<GameObject>(PropsFolder + fileName);
+        var fromAssets = UnityEditor.AssetDatabase.LoadAssetAtPath<GameObject>(PropsFolder + fileName + ".fbx");
         if (fromAssets != null) return fromAssets;
 #endif
         return null;
