@@ -333,9 +333,9 @@ public class ExperimentTrialData : ScriptableObject
 
     string trialYieldLine()
     {
-        // Yield numbers appear only when they are both present and verified; otherwise a
+        // Yield numbers appear only when both are present and verified; otherwise a
         // placeholder line is shown.
-        if (HasYieldNumbers && yieldVerified)
+        if (conventionalYield > 0f && rentevioYield > 0f && yieldVerified)
             return "Strawberry yield: " + FormatYield(conventionalYield) + " → " + FormatYield(rentevioYield) +
                    "   (+" + YieldImprovementPercent.ToString("0") + "%)";
 
