@@ -85,8 +85,11 @@ public class PlantGrowthView : MonoBehaviour
             PaintSurface(liner, new Color(0.74f, 0.40f, 0.20f), 0.28f);
         }
 
-        texture = CropOpaque(texture);
-        texture = LogoOnPot(texture, new Color(0.74f, 0.40f, 0.20f, 1f));
+        var cropped = CropOpaque(texture);
+        var flat = LogoOnPot(cropped, new Color(0.74f, 0.40f, 0.20f, 1f));
+        // The crop is only an intermediate copy; the caller's own texture is left alone.
+        if (cropped != texture) Destroy(cropped);
+        texture = flat;
 
         var filter = pot.GetComponent<MeshFilter>();
         var potMesh = filter != null ? filter.sharedMesh : null;
