@@ -485,19 +485,29 @@ public class PlantGrowthView : MonoBehaviour
         int count = 0;
         // Fruit nodes are found by a name prefix and cached once; fruit added later is not picked
         // up.
-        for (int i = 0; i < transforms.Length; i++) if (transforms[i].name.StartsWith("Fruit")) count++;
+        for (int i = 0; i < transforms.Length; i++) if (IsFruit(transforms[i])) count++;
         fruitNodes = new FruitNode[count];
         int c = 0;
         for (int i = 0; i < transforms.Length; i++)
         {
             var t = transforms[i];
-            if (!t.name.StartsWith("Fruit")) continue;
+            if (!IsFruit(t)) continue;
             var rend = t.GetComponent<Renderer>();
             fruitNodes[c++] = new FruitNode
             {
                 transform = t, scale = t.localScale, renderer = rend, rendererEnabled = rend == null || rend.enabled,
             };
         }
+    }
+
+    private bool IsFruit(Transform t)
+    {
+        if (t.name.StartsWith("Fruit")) return true;
+        // A renderer inside a Fruit* group that has no renderer of its own, such as a procedural
+        // berry, is a fruit node too.
+        var group = t.parent;
+        while (group != null && group != transform && !group.name.StartsWith("Fruit")) group = group.parent;
+        return group != null && group != transform && group.GetComponent<Renderer>() == null && t.GetComponent<Renderer>() != null;
     }
 
     private struct FruitNode
