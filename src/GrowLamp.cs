@@ -53,7 +53,7 @@ public class GrowLamp : MonoBehaviour
 
         // Rail angulaire posé sur une base stable.
         Box("Base", pot + new Vector3(0f, 0.03f, 0.30f), new Vector3(0.18f, 0.04f, 0.18f), graphite, 0.32f, 0.72f);
-        Box("Column", pot + new Vector3(0f, 0.43f, 0.30f), new Vector3(0.032f, 0.78f * 1.0f, 0.032f), graphite, 0.40f, 0.78f);
+        Box("Column", pot + new Vector3(0f, 0.43f, 0.30f), new Vector3(0.032f, 0.78f, 0.032f), graphite, 0.40f, 0.78f);
         Box("Elbow", pot + new Vector3(0f, 0.80f, 0.22f), new Vector3(0.05f, 0.05f, 0.05f), silver, 0.45f, 0.7f);
         Box("Boom", pot + new Vector3(0f, 0.80f, 0.08f), new Vector3(0.036f, 0.036f, 0.36f), graphite, 0.40f, 0.70f);
         Box("Rail", pot + new Vector3(0f, 0.74f, 0.02f), new Vector3(0.18f, 0.028f, 0.028f), silver, 0.5f, 0.82f);
@@ -67,11 +67,9 @@ public class GrowLamp : MonoBehaviour
         shadowSlots = new bool[1];
         lenses = new MeshRenderer[1];
         lensOn = new Material[1];
-        var head = pot + new Vector3(0f, 0.66f, 0.02f);
-        var posts = pot + new Vector3(0f, 0.36f, 0.00f);
         spots[0] = MakeFixture(0, "Spot",
-            head,
-            posts,
+            pot + new Vector3(0f, 0.66f, 0.02f),
+            pot + new Vector3(0f, 0.36f, 0.00f),
             graphite, silver, beam, lensNits, castShadow: true);
         if (patented) coverage = CoverageCone(spots[0].transform.parent, pot, beam);
     }
