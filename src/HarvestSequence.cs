@@ -53,21 +53,20 @@ public class HarvestSequence : MonoBehaviour
 
     public void Apply(float days, int harvestDay)
     {
-        float harvest = harvestDay;
-        float bowlIn = Smooth(Mathf.InverseLerp(harvest - 5f, harvest - 1.8f, days));
-        float ripe = Smooth(Mathf.InverseLerp(harvest - 1.6f, harvest, days));
+        float bowlIn = Smooth(Mathf.InverseLerp(harvestDay - 5f, harvestDay - 1.8f, days));
+        float ripe = Smooth(Mathf.InverseLerp(harvestDay - 1.6f, harvestDay, days));
         SetScale(bowl, bowlIn);
 
         if (mother != null)
         {
-            bool cycle2Visible = days > harvest + 2f;
+            bool cycle2Visible = days > harvestDay + 2f;
             // Show the harvested overlay once the fruit is nearly in the bowl and
             // clear it again when Cycle 2 begins.
             mother.SetStageOverride(!cycle2Visible && ripe >= 0.85f ? "Harvested" : null);
             mother.SetStagePrefix(cycle2Visible ? "Cycle 2 · " : null);
         }
 
-        MoveFruit(days, harvest);
+        MoveFruit(days, harvestDay);
     }
 
     private void MoveFruit(float days, float harvest)
@@ -327,9 +326,9 @@ public class HarvestSequence : MonoBehaviour
         }
 
         // single ring for the other counts (three fit comfortably side by side)
-        float rr = radius * (count <= 3 ? 0.62f : 1.0f);
+        float ringRadius = radius * (count <= 3 ? 0.62f : 1.0f);
         float angle = index * Mathf.PI * 2f / count - Mathf.PI * 0.5f;
-        return new Vector3(center.x + Mathf.Cos(angle) * rr, y, center.z + Mathf.Sin(angle) * rr);
+        return new Vector3(center.x + Mathf.Cos(angle) * ringRadius, y, center.z + Mathf.Sin(angle) * ringRadius);
     }
 
     private static Quaternion BowlRest(int index, int count)
