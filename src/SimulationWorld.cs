@@ -124,9 +124,9 @@ public class SimulationWorld
             // The probe refreshes only on awake, so re-enabling it would otherwise show a stale
             // capture; it is re-rendered only on an inactive-to-active change, never on every
             // call.
-            bool was = tableProbe.gameObject.activeSelf;
+            bool wasActive = tableProbe.gameObject.activeSelf;
             tableProbe.gameObject.SetActive(!low);
-            if (!low && !was) tableProbe.RenderProbe();
+            if (!low && !wasActive) tableProbe.RenderProbe();
         }
     }
 
@@ -205,8 +205,8 @@ public class SimulationWorld
         CreateBox(parent, "PostL", new Vector3(-2.42f, 1.14f, -1.42f), new Vector3(0.07f, 2.28f, 0.07f), steel);
         CreateBox(parent, "PostR", new Vector3( 2.42f, 1.14f, -1.42f), new Vector3(0.07f, 2.28f, 0.07f), steel);
 
-        var rack = CreateBox(parent, "Rack", new Vector3(2.18f, 0.42f, 1.12f), new Vector3(0.38f, 0.84f, 0.28f), rackSteel);
-        var tank = CreateBox(parent, "Tank", new Vector3(-2.18f, 0.28f, 1.12f), new Vector3(0.32f, 0.56f, 0.32f), HdrpMaterialFactory.Lit(new Color(0.22f, 0.28f, 0.30f), 0.40f, 0.20f));
+        CreateBox(parent, "Rack", new Vector3(2.18f, 0.42f, 1.12f), new Vector3(0.38f, 0.84f, 0.28f), rackSteel);
+        CreateBox(parent, "Tank", new Vector3(-2.18f, 0.28f, 1.12f), new Vector3(0.32f, 0.56f, 0.32f), HdrpMaterialFactory.Lit(new Color(0.22f, 0.28f, 0.30f), 0.40f, 0.20f));
 
         CreateBox(parent, "SensorPole", new Vector3(0f, 0.55f, 0.58f), new Vector3(0.018f, 1.1f, 0.018f), steel);
         CreateBox(parent, "SensorHead", new Vector3(0f, 1.12f, 0.58f), new Vector3(0.05f, 0.04f, 0.05f), HdrpMaterialFactory.Emissive(new Color(0.35f, 0.9f, 0.45f), 18f, 0f));
@@ -455,7 +455,7 @@ public class SimulationWorld
 
         // Each station's normal is perpendicular to the chord between its
         // neighbours; stations on the axis point straight down or up.
-        var path = new Vector2[stations];
+        var stationNormals = new Vector2[stations];
         for (int i = 0; i < stations; i++)
         {
             // End stations clamp to themselves, so the first and last stations use a one-sided
@@ -469,7 +469,7 @@ public class SimulationWorld
             if (source[i].x < 0.001f) outward = i == 0 ? Vector2.down : Vector2.up;
             // A zero-length chord from repeated points falls back to up, instead of normalizing a
             // zero vector.
-            path[i] = outward.sqrMagnitude > 0.0001f ? outward.normalized : Vector2.up;
+            stationNormals[i] = outward.sqrMagnitude > 0.0001f ? outward.normalized : Vector2.up;
         }
         for (int i = 0; i < stations; i++)
             for (int s = 0; s < segments; s++)
@@ -478,7 +478,7 @@ public class SimulationWorld
                 float cos = Mathf.Cos(phi), sin = Mathf.Sin(phi);
                 int index = i * segments + s;
                 vertices[index] = new Vector3(cos * source[i].x, source[i].y, sin * source[i].x);
-                normals[index] = new Vector3(cos * path[i].x, path[i].y, sin * path[i].x);
+                normals[index] = new Vector3(cos * stationNormals[i].x, stationNormals[i].y, sin * stationNormals[i].x);
                 // V runs 0..1 across the profile; U wraps around, but the seam shares its
                 // vertices, so the texture wraps across the last segment.
                 uvs[index] = new Vector2(s / (float)segments, i / (float)(stations - 1));
@@ -614,9 +614,9 @@ public class SimulationWorld
         fog.enabled.Override(false);
         fog.enableVolumetricFog.Override(false);
 
-        var composite = profile.Add<IndirectLightingController>(true);
-        composite.indirectDiffuseLightingMultiplier.Override(1.2f);
-        composite.reflectionLightingMultiplier.Override(0.65f);
+        var indirectLighting = profile.Add<IndirectLightingController>(true);
+        indirectLighting.indirectDiffuseLightingMultiplier.Override(1.2f);
+        indirectLighting.reflectionLightingMultiplier.Override(0.65f);
 
         // Fixed exposure, deliberately not the automatic mode.
         var exposure = profile.Add<Exposure>(true);
