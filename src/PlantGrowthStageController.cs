@@ -263,7 +263,6 @@ public class PlantGrowthStageController : MonoBehaviour
             return;
         }
 
-        StageToNormalized(ActiveStageIndex);
         // The target lands inside the stage's settled slot, so Decode normally reports no
         // transition here.
         float target = StageToNormalized(stageIndex);
@@ -582,9 +581,7 @@ public class PlantGrowthStageController : MonoBehaviour
 
         for (int i = 0; i < all.Length; i++)
         {
-            string n = all[i].name;
-
-            if (n.IndexOf("_Grow", System.StringComparison.OrdinalIgnoreCase) >= 0)
+            if (all[i].name.IndexOf("_Grow", System.StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return all[i];
             }
@@ -934,11 +931,11 @@ public class PlantGrowthStageController : MonoBehaviour
                 }
 
                 // Pot slots are locked so they hold still instead of wiping with the front.
-                bool sprout = slot.organ == OrganKind.Pot;
+                bool locked = slot.organ == OrganKind.Pot;
 
                 block.SetFloat(ThresholdId, t);
                 block.SetFloat(DirectionId, incoming ? 1f : 0f);
-                block.SetFloat(LockId, sprout ? 1f : 0f);
+                block.SetFloat(LockId, locked ? 1f : 0f);
                 block.SetFloat(OrganDelayId, sequentialOrgans ? OrganDelay(slot.organ, incoming) : 0f);
                 block.SetFloat(NoiseScaleId, dissolveNoiseScale);
                 block.SetFloat(EdgeWidthId, dissolveEdgeWidth);
