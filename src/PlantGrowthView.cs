@@ -274,8 +274,7 @@ public class PlantGrowthView : MonoBehaviour
     // The continuous-morph model is authored as a Resources asset.
     public static GameObject LoadContinuousPrefab()
     {
-        var resource = Resources.Load<GameObject>("StrawberryPlant_Continuous");
-        return resource != null ? resource : null;
+        return Resources.Load<GameObject>("StrawberryPlant_Continuous");
     }
 
     private void BuildFromContinuous(GameObject prefab)
@@ -809,10 +808,10 @@ public class PlantGrowthView : MonoBehaviour
             instance.transform.localRotation = Quaternion.identity;
             instance.transform.localScale = Vector3.one;
 
-            // 1. split so the platform never animates and the soil never swaps
+            // split so the platform never animates and the soil never swaps
             var split = PlantMeshParts.Extract(instance);
 
-            // 1b. the shared tray is identical in all models; keep exactly one
+            // the shared tray is identical in all models; keep exactly one
             if (split.pot != null)
             {
                 // Only the first prefab's pot is kept and reparented to the view, with world
@@ -836,12 +835,12 @@ public class PlantGrowthView : MonoBehaviour
                 split.canopy = instance.transform;
             }
 
-            // 2. fit the plant, not the tray
+            // fit the plant, not the tray
             var mesh = instance.GetComponent<MeshFilter>() != null ? instance.GetComponent<MeshFilter>().sharedMesh : null;
             var renderMat = instance.GetComponent<MeshRenderer>() != null ? instance.GetComponent<MeshRenderer>().sharedMaterials : null;
             Bounds local = PlantMeshParts.LocalCanopyBounds(mesh, renderMat);
 
-            // 3. pivot at the soil, sway the foliage
+            // pivot at the soil, sway the foliage
             if (split.canopy != null && local.size.y > 0.0001f)
             {
                 var pivotLocal = PlantMeshParts.BottomCenter(local);
