@@ -203,14 +203,14 @@ namespace Lansator.StrawberryGrowth
                     // Every slot holding this renderer is parked, not just the first.
                     if (plantRenderers[i] != renderer) continue;
                     // Zero every shape before parking.
-                    var poisoned = plantRenderers[i];
-                    var sharedMesh = poisoned.sharedMesh;
+                    var plant = plantRenderers[i];
+                    var sharedMesh = plant.sharedMesh;
                     if (sharedMesh != null)
                         for (var s = 0; s < sharedMesh.blendShapeCount; s++)
-                            poisoned.SetBlendShapeWeight(s, 0f);
+                            plant.SetBlendShapeWeight(s, 0f);
                     // The renderer keeps its index, so Unpark can put it back in the same slot and
                     // the cached shape indices still line up.
-                    parkedPlants[i] = poisoned;
+                    parkedPlants[i] = plant;
                     plantRenderers[i] = null;
                 }
             }
