@@ -102,7 +102,7 @@ public sealed class FruitGrowth : MonoBehaviour
         int count = berries != null ? Mathf.Max(1, berries.Length) : 1;
         // The 0.18..1 growth ramp scales ripeness, so young fruit stay green even at full
         // ripeness.
-        float emission = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.18f, 1f, amount));
+        float maturity = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.18f, 1f, amount));
         for (int index = 0; index < renderers.Length; index++)
         {
             Renderer target = renderers[index];
@@ -117,7 +117,7 @@ public sealed class FruitGrowth : MonoBehaviour
 
             // Later berries lag by up to 0.18 of ripeness, so the last berry reaches red after the
             // first.
-            float fruitRipeness = Mathf.Clamp01(ripeness - position * 0.18f) * emission;
+            float fruitRipeness = Mathf.Clamp01(ripeness - position * 0.18f) * maturity;
             Color flat = Evaluate(fruitRipeness);
             // Red glow fades in only over the last 30% of a berry's ripeness.
             Color glow = Color.Lerp(Color.black, new Color(0.42f, 0.02f, 0.03f) * 3.2f, Mathf.InverseLerp(0.70f, 1f, fruitRipeness));
